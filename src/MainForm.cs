@@ -259,8 +259,7 @@ namespace SipCalc
             cTension.DropDownWidth = 240;
             tMargin = AddText(left, "Запас по габариту, м", ref y);
             // Index 0 means the album's own fittings and is stored as an empty Maker; the other
-            // entries are stored as their text, so a saved Maker must match an item exactly to be
-            // restored.
+            // entries follow Analogs.Makers in order and are stored as that column key.
             cMaker = AddCombo(left, "Арматура в спецификации", ref y,
                 new string[] { "по типовому проекту", "WELDEVAN", "НИЛЕД", "ВК", "МЗВА", "ТЭМЗ", "ENSTO", "SICAME" });
             cMaker.DropDownWidth = 200;
@@ -603,7 +602,7 @@ namespace SipCalc
                 Put("Точного совпадения для «" + q + "» нет. Похожие изделия:\n\n", Theme.Dark, true, 12f);
                 foreach (DataRow r in rows)
                 {
-                    string sk = ValueHelper.ToText(r["WELDEVAN"]);
+                    string sk = ValueHelper.ToText(r["СКАТ"]);
                     Put("  " + Analogs.FoundAs(r, q) + "  ", Theme.Dark, true, 10.5f);
                     Put("- " + ValueHelper.ToText(r["Изделие"]) + "  →  ", Theme.DarkSoft, false, 10f);
                     // A Variants count of zero is used here as the test for an empty cell.
@@ -618,7 +617,7 @@ namespace SipCalc
             // Collects each distinct non-empty mark from the preferred-maker column, in row order.
             foreach (DataRow r in rows)
             {
-                string sk = ValueHelper.ToText(r["WELDEVAN"]);
+                string sk = ValueHelper.ToText(r["СКАТ"]);
                 if (Analogs.Variants(sk).Count > 0 && !beldelio.Contains(sk)) beldelio.Add(sk);
             }
             DataRow first = rows[0];
@@ -631,7 +630,7 @@ namespace SipCalc
             {
                 foreach (DataRow r in rows)
                 {
-                    string sk = ValueHelper.ToText(r["WELDEVAN"]);
+                    string sk = ValueHelper.ToText(r["СКАТ"]);
                     if (Analogs.Variants(sk).Count == 0 || !beldelio.Contains(sk)) continue;
                     // Removing the mark after printing it means each mark gets one block, taken
                     // from the first row that carries it, even when several rows share it.
@@ -653,7 +652,7 @@ namespace SipCalc
                     {
                         // The preferred-maker column is skipped here because its emptiness is what
                         // led to this branch.
-                        if (mk == "WELDEVAN") continue;
+                        if (mk == "СКАТ") continue;
                         string cell = ValueHelper.ToText(r[mk]);
                         if (Analogs.Variants(cell).Count == 0) continue;
                         // The cell that holds the searched mark itself is skipped, so the query is
@@ -711,6 +710,7 @@ namespace SipCalc
             dgvDb = new DataGridView();
             dgvDb.Dock = DockStyle.Fill;
             dgvDb.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
+            dgvDb.BindingContext = new BindingContext();
             // Invalid edits, such as text in a numeric column, are dropped silently instead of
             // raising the grid's dialog.
             dgvDb.DataError += delegate(object s, DataGridViewDataErrorEventArgs e) { e.ThrowException = false; };
@@ -736,8 +736,10 @@ namespace SipCalc
         /// </summary>
         void BindDb()
         {
+            dgvDb.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
             dgvDb.DataSource = null;
             dgvDb.DataSource = CurrentDbTable();
+            dgvDb.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
             foreach (DataGridViewColumn c in dgvDb.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
         }
 
@@ -964,8 +966,8 @@ namespace SipCalc
             tTMin.Text = ValueHelper.FormatNumber(prj.TMin, 0); tTMax.Text = ValueHelper.FormatNumber(prj.TMax, 0); tTAvg.Text = ValueHelper.FormatNumber(prj.TAvg, 0); tTIce.Text = ValueHelper.FormatNumber(prj.TIce, 0);
             tHmin.Text = ValueHelper.FormatNumber(prj.Hmin, 1);
             cTension.SelectedIndex = prj.TensionMode == "clearance" ? 1 : 0;
-            // An empty Maker means index 0; a maker not in the list also falls back to index 0.
-            int mk = prj.Maker.Length == 0 ? 0 : cMaker.Items.IndexOf(prj.Maker);
+            // An empty Maker, or one that is not an Analogs.Makers key, means index 0.
+            int mk = Array.IndexOf(Analogs.Makers, prj.Maker) + 1;
             cMaker.SelectedIndex = mk < 0 ? 0 : mk;
             tMargin.Text = ValueHelper.FormatNumber(prj.ClearMargin, 2);
             tReserve.Text = ValueHelper.FormatNumber(prj.ReservePct, 1);
@@ -1002,7 +1004,7 @@ namespace SipCalc
             prj.TensionMode = cTension.SelectedIndex == 1 ? "clearance" : "stress";
             // The first entry stands for the album's own fittings and is stored as an empty
             // string.
-            prj.Maker = cMaker.SelectedIndex <= 0 ? "" : (cMaker.SelectedItem as string ?? "");
+            prj.Maker = cMaker.SelectedIndex <= 0 ? "" : Analogs.Makers[cMaker.SelectedIndex - 1];
             prj.ClearMargin = ValueHelper.ToDouble(tMargin.Text, 0.2);
             prj.WireMark = cWire.SelectedItem as string ?? "";
             prj.InputWire = cInputWire.SelectedItem as string ?? "";
@@ -1069,6 +1071,7 @@ namespace SipCalc
             // that should be whole but lands just above it from adding an extra pole.
             int n = (int)Math.Ceiling(len / span - 1e-9) + 1;
             double s = len / (n - 1);
+            dgvPoles.DataSource = null;
             prj.PoleTable.Rows.Clear();
             for (int i = 0; i < n; i++)
             {
@@ -1082,6 +1085,7 @@ namespace SipCalc
                 // because nothing follows it.
                 prj.PoleTable.Rows.Add((i + 1).ToString(), t, i < n - 1 ? ValueHelper.FormatNumber(s, 1) : "", "0", "0", "0", "", "", "", "");
             }
+            dgvPoles.DataSource = prj.PoleTable;
             FillPoleTypes();
             status.Text = "Создано опор: " + n + ", пролёт " + ValueHelper.FormatNumber(s, 1) + " м";
         }
