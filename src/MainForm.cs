@@ -709,8 +709,7 @@ namespace SipCalc
             bar.Controls.Add(lh);
             dgvDb = new DataGridView();
             dgvDb.Dock = DockStyle.Fill;
-            dgvDb.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
-            dgvDb.BindingContext = new BindingContext();
+            dgvDb.DataBindingComplete += delegate { dgvDb.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells); };
             // Invalid edits, such as text in a numeric column, are dropped silently instead of
             // raising the grid's dialog.
             dgvDb.DataError += delegate(object s, DataGridViewDataErrorEventArgs e) { e.ThrowException = false; };
@@ -736,10 +735,8 @@ namespace SipCalc
         /// </summary>
         void BindDb()
         {
-            dgvDb.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
             dgvDb.DataSource = null;
             dgvDb.DataSource = CurrentDbTable();
-            dgvDb.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
             foreach (DataGridViewColumn c in dgvDb.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
         }
 
