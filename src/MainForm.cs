@@ -1280,6 +1280,7 @@ namespace SipCalc
             double lim1 = db.PoleAngleMax(album, cP), lim2 = db.PoleAngleMax(album, cPU);
             int every = Math.Max(1, ValueHelper.ToInt(gAnchor.Text, 10));
             int n = pts.Count;
+            dgvPoles.DataSource = null;
             prj.PoleTable.Rows.Clear();
             // предыдущая анкерная опора задаётся начальным концом, чтобы анкеры шли не чаще установленного интервала
             int sinceAnchor = 0;
@@ -1315,6 +1316,7 @@ namespace SipCalc
                     pts[i].Lon.ToString("0.0000000", ValueHelper.Culture),
                     pts[i].HasZ ? ValueHelper.FormatNumber(pts[i].Elevation, 2) : "");
             }
+            dgvPoles.DataSource = prj.PoleTable;
             FillPoleTypes();
             ClearResults();
             // Route length is the sum of the point-to-point distances, the same ones used for the
