@@ -964,8 +964,7 @@ namespace SipCalc
             tHmin.Text = ValueHelper.FormatNumber(prj.Hmin, 1);
             cTension.SelectedIndex = prj.TensionMode == "clearance" ? 1 : 0;
             // An empty Maker, or one that is not an Analogs.Makers key, means index 0.
-            int mk = Array.IndexOf(Analogs.Makers, prj.Maker) + 1;
-            cMaker.SelectedIndex = mk < 0 ? 0 : mk;
+            cMaker.SelectedIndex = Array.IndexOf(Analogs.Makers, prj.Maker) + 1;
             tMargin.Text = ValueHelper.FormatNumber(prj.ClearMargin, 2);
             tReserve.Text = ValueHelper.FormatNumber(prj.ReservePct, 1);
             tLoop.Text = ValueHelper.FormatNumber(prj.LoopPerAnchor, 1);
