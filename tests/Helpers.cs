@@ -8,7 +8,7 @@ namespace SipCalc.Tests
     {
         public static Catalog NewCatalog(out string dir)
         {
-            dir = Path.Combine(Path.GetTempPath(), "sipcalc-" + Path.GetRandomFileName());
+            dir = TempFile("");
             return new Catalog(dir);
         }
 
