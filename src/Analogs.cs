@@ -117,8 +117,8 @@ namespace SipCalc {
             // when no row also lists the same marking under the target maker.
             DataRow fallback = null;
             string nm = Norm(mark);
-            // Unlike Find, this loop doesn't check db.Analogs for null, so callers must have the
-            // table loaded.
+            // As in Find, a missing table gives no row.
+            if (db.Analogs == null) return null;
             foreach (DataRow r in db.Analogs.Rows) {
                 if (!CellHas(ValueHelper.ToText(r[supplier]), mark)) continue;
                 if (fallback == null) fallback = r;

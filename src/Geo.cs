@@ -295,7 +295,7 @@ namespace SipCalc
             // The first alternative matches an element with a body, and the backreference makes
             // the closing tag carry the same name. The second alternative matches a self-closing
             // element. Groups 1-3 belong to the first alternative and groups 4-5 to the second.
-            MatchCollection els = Regex.Matches(text, "<(wpt|rtept|trkpt)\\b([^>]*)>([\\s\\S]*?)</\\1>|<(wpt|rtept|trkpt)\\b([^>]*)/>");
+            MatchCollection els = Regex.Matches(text, "<(wpt|rtept|trkpt)\\b([^>]*)(?<!/)>([\\s\\S]*?)</\\1>|<(wpt|rtept|trkpt)\\b([^>]*)/>");
             foreach (Match m in els)
             {
                 string tag = m.Groups[1].Success && m.Groups[1].Value.Length > 0 ? m.Groups[1].Value : m.Groups[4].Value;

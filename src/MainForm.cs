@@ -42,8 +42,8 @@ namespace SipCalc
         /// </summary>
         Project prj = new Project();
         /// <summary>
-        /// Result of the last successful calculation; ClearResults sets it to null, and the report
-        /// and export commands check it before writing.
+        /// Result of the last successful calculation; a failed calculation and ClearResults set it
+        /// to null, and the report and export commands check it before writing.
         /// </summary>
         CalcResult last;
         /// <summary>
@@ -816,9 +816,9 @@ namespace SipCalc
         {
             lAlbum.Text = db.AlbumTitle(CurAlbum());
             if (loadingUi) return;
-            object curWire = cWire.SelectedItem;
+            object curWire = cWire.SelectedItem, curIn = cInputWire.SelectedItem;
             FillWireLists();
-            SelectOr(cWire, curWire);
+            SelectOr(cWire, curWire); SelectOr(cInputWire, curIn);
             FillPoleTypes();
         }
 
@@ -1164,7 +1164,7 @@ namespace SipCalc
         {
             UiToProject();
             try { last = Calc.Run(prj, db); }
-            catch (Exception ex) { MessageBox.Show("Ошибка расчёта: " + ex.Message, AppName, MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
+            catch (Exception ex) { last = null; MessageBox.Show("Ошибка расчёта: " + ex.Message, AppName, MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
 
             dgvLoads.DataSource = last.Loads;
             dgvSections.DataSource = last.Sections;

@@ -60,6 +60,10 @@ namespace SipCalc.Tests
             Assert.False(Analogs.Substitute(Db, "DN-35 Rpi", "НИЛЕД", "СКАТ", out mark, out note));
             Assert.Equal("у СКАТ нет аналога, оставлено НИЛЕД", note);
             Assert.Equal("DN-35 Rpi", mark);
+            var empty = NewCatalog();
+            empty.Analogs = null;
+            Assert.False(Analogs.Substitute(empty, "PA 1000", "СКАТ", "НИЛЕД", out mark, out note));
+            Assert.Equal("аналог НИЛЕД не найден в таблице аналогов", note);
         }
     }
 }

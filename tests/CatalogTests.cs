@@ -80,6 +80,7 @@ namespace SipCalc.Tests
             Assert.Equal(60, db.SpanLimit("СТО-СИП3-Н", "П", w, "B", 4, 1));
             Assert.Equal(80, db.SpanLimit("СТО-СИП3-Н", "А", w, "B", 4, 1));
             Assert.Equal(0, db.SpanLimit("СТО-СИП3-Н", "П", w, "B", 5, 1));
+            Assert.Equal(39, db.SpanLimit("СКАТ-СИП2", "П", db.FindWire("СИП-2 3х95+1х70"), "B", 3, 1));
         }
     }
 }

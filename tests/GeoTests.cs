@@ -35,9 +35,10 @@ namespace SipCalc.Tests
             Assert.Equal("начало", kml[0].Desc);
             Assert.False(kml[1].HasZ);
 
-            var gpx = Geo.Read(Write(".gpx", "<gpx><trk><trkseg><trkpt lat=\"55.75\" lon=\"37.6\"><ele>150.5</ele></trkpt><trkpt lat=\"55.751\" lon=\"37.6\"/></trkseg></trk></gpx>"), out info);
+            var gpx = Geo.Read(Write(".gpx", "<gpx><trk><trkseg><trkpt lat=\"55.75\" lon=\"37.6\"><ele>150.5</ele></trkpt><trkpt lat=\"55.751\" lon=\"37.6\"/><trkpt lat=\"55.752\" lon=\"37.6\"><ele>151</ele></trkpt></trkseg></trk></gpx>"), out info);
             Assert.Equal(150.5, gpx[0].Elevation);
             Assert.False(gpx[1].HasZ);
+            Assert.Equal(3, gpx.Count);
 
             var csv = Geo.Read(Write(".csv", "Широта;Долгота;Подпись\n55,75;37,60;опора Б\n55,751;37,60;опора А\nплохо;37;x\n"), out info);
             Assert.Equal(2, csv.Count);

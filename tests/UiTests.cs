@@ -102,10 +102,12 @@ namespace SipCalc.Tests
             Assert.Equal("СИП-3 1х35-20", Get<ComboBox>("cWire").SelectedItem);
             Assert.Contains("Пж20-1", Get<DataGridViewComboBoxColumn>("colType").Items.Cast<string>());
             Get<ComboBox>("cVoltage").SelectedItem = "0.4";
+            Get<ComboBox>("cInputWire").SelectedIndex = 3;
             Get<ComboBox>("cAlbum").SelectedItem = "СКАТ-СИП4";
             Assert.StartsWith("СИП-4", (string)Get<ComboBox>("cWire").SelectedItem);
             Assert.Contains("К3к", Get<DataGridViewComboBoxColumn>("colType").Items.Cast<string>());
             Assert.Equal(6, Get<ComboBox>("cInputWire").Items.Count);
+            Assert.Equal(3, Get<ComboBox>("cInputWire").SelectedIndex);
         }
 
         [Fact]
@@ -151,6 +153,9 @@ namespace SipCalc.Tests
             Assert.Contains("Замечаний нет.", text);
             Assert.Equal(1, Get<TabControl>("tabs").SelectedIndex);
             Assert.NotNull(Get<DataGridView>("dgvSpec").DataSource);
+            Get<Catalog>("db").Wires.Columns.Remove("Iдоп_А");
+            Assert.Equal(new[] { MainForm.AppName }, Dialogs(() => Menu("Рассчитать")));
+            Assert.Null(Get<CalcResult>("last"));
         }
 
         [Fact]
