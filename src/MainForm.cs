@@ -163,15 +163,14 @@ namespace SipCalc
             helpMenu.DropDownItems.Add(Mi("Сайт ООО «WELDEVAN»", Keys.None, delegate { System.Diagnostics.Process.Start("https://beldelio.example/"); }));
 
             ms.Items.Add(fileMenu); ms.Items.Add(calcMenu); ms.Items.Add(mapMenu); ms.Items.Add(helpMenu);
-            // The menu and status strips use the same GarroTro color table for their
-            // renderer.
-            ms.Renderer = new ToolStripProfessionalRenderer(new GarroTro());
+            // The menu and status strips use the same ThemeColorTable for their renderer.
+            ms.Renderer = new ToolStripProfessionalRenderer(new ThemeColorTable());
             ms.BackColor = Theme.Dark;
             // Top-level menu text is set to white to stand out on the dark menu background.
             foreach (ToolStripItem it in ms.Items) it.ForeColor = Color.White;
 
             StatusStrip strip = new StatusStrip();
-            strip.Renderer = new ToolStripProfessionalRenderer(new GarroTro());
+            strip.Renderer = new ToolStripProfessionalRenderer(new ThemeColorTable());
             status = new ToolStripStatusLabel("Готово"); strip.Items.Add(status);
 
             // Tab order is relied on elsewhere: RunCalc selects index 1 (summary) and ExportSpec

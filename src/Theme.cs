@@ -3,8 +3,8 @@
  * walks a control tree recursively and restyles each button, grid and tab control it finds; tab
  * controls switch to owner drawing, with DrawTab painting each tab. The logo is read once from an
  * embedded resource and cached as bytes, which both the HTML report and the Header panel use.
- * Header builds the top banner of a form, and GarroTro supplies the same colours to menu and status
- * strips through a ProfessionalColorTable.
+ * Header builds the top banner of a form, and ThemeColorTable supplies the same colours to menu and
+ * status strips through a ProfessionalColorTable.
  */
 using System;
 using System.Drawing;
@@ -224,7 +224,7 @@ namespace SipCalc {
     }
 
     /// <summary>Меню и панели в фирменных цветах.</summary>
-    public class GarroTro : ProfessionalColorTable {
+    public class ThemeColorTable : ProfessionalColorTable {
         /// <summary>
         /// The menu strip uses the same begin and end colour, so it is a flat dark bar with no
         /// visible gradient.
