@@ -197,36 +197,36 @@ namespace SipCalc
         public static double TerrainCoefficient(string terrain) { return terrain == "A" ? 1.0 : terrain == "C" ? 0.4 : 0.65; }
 
         /// <summary>
-        /// Builds the load set for one anchor section. WeightLoad1 is wire weight, 2 is ice, 3 is
-        /// both together, 4 is wind on bare wire, 5 is wind on iced wire, 6 is weight with wind,
-        /// and 7 is ice weight with wind on ice; 6 and 7 add the vertical and horizontal parts as
+        /// Builds the load set for one anchor section. G1 is wire weight, G2 is ice, G3 is both
+        /// together, G4 is wind on bare wire, G5 is wind on iced wire, G6 is weight with wind, and
+        /// G7 is ice weight with wind on ice; G6 and G7 add the vertical and horizontal parts as
         /// vectors. l is the reduced span.
         /// </summary>
         public static LoadSet Loads(WireInfo w, Project p, double l, double h)
         {
             var L = new LoadSet();
             var d = w.Diameter;
-            L.WeightLoad1 = w.Mass * 9.81 / 1000.0;
+            L.G1 = w.Mass * 9.81 / 1000.0;
             L.Bice = IceThickness(p.IceRegion);
-            L.WeightLoad2 = Math.PI * IceThickness(p.IceRegion) * (d + IceThickness(p.IceRegion)) * 0.0009 * 9.81;
-            L.WeightLoad3 = L.WeightLoad1 + L.WeightLoad2;
+            L.G2 = Math.PI * IceThickness(p.IceRegion) * (d + IceThickness(p.IceRegion)) * 0.0009 * 9.81;
+            L.G3 = L.G1 + L.G2;
             var kl = ValueHelper.Interp(l, KlX, KlY);
             var kw = TerrainCoefficient(p.Terrain);
             var gf = 1.1;
-            L.BaseWindLoad = WindPressure(p.WindRegion);
-            var cw = ValueHelper.Interp(L.BaseWindLoad, AwX, AwY);
+            L.W0 = WindPressure(p.WindRegion);
+            var cw = ValueHelper.Interp(L.W0, AwX, AwY);
             // The drag factor is chosen by diameter: 1.1 from 20 mm up, 1.2 below. The iced case
             // on the next lines always uses 1.2.
             var kd = d >= 20 ? 1.1 : 1.2;
-            L.WeightLoad4 = cw * kl * kw * kd * L.BaseWindLoad * d * 0.001 * gf;    // Н/м
+            L.G4 = cw * kl * kw * kd * L.W0 * d * 0.001 * gf;    // Н/м
             // Wind with ice is a quarter of the base pressure, but never less than 200: for W0 =
             // 400 it is 200, for W0 = 1000 it is 250.
-            L.Wice = Math.Max(0.25 * L.BaseWindLoad, 200);
+            L.Wice = Math.Max(0.25 * L.W0, 200);
             var cwi = ValueHelper.Interp(L.Wice, AwX, AwY);
             // The wind area uses the iced diameter, d plus the ice thickness on each side.
-            L.WeightLoad5 = cwi * kl * kw * 1.2 * L.Wice * (d + 2.0 * IceThickness(p.IceRegion)) * 0.001 * gf;
-            L.WeightLoad6 = Math.Sqrt(L.WeightLoad1 * L.WeightLoad1 + L.WeightLoad4 * L.WeightLoad4);
-            L.WeightLoad7 = Math.Sqrt(L.WeightLoad3 * L.WeightLoad3 + L.WeightLoad5 * L.WeightLoad5);
+            L.G5 = cwi * kl * kw * 1.2 * L.Wice * (d + 2.0 * IceThickness(p.IceRegion)) * 0.001 * gf;
+            L.G6 = Math.Sqrt(L.G1 * L.G1 + L.G4 * L.G4);
+            L.G7 = Math.Sqrt(L.G3 * L.G3 + L.G5 * L.G5);
             return L;
         }
 
@@ -369,7 +369,7 @@ namespace SipCalc
             R.Loads = new DataTable("loads");
             foreach (var x in new[] { "Участок", "Lпр, м", "g1 вес, Н/м", "g2 гололёд, Н/м", "g4 ветер, Н/м", "g5 ветер при гол., Н/м", "g7 суммарная, Н/м", "bэ, мм" })
                 R.Loads.Columns.Add(x);
-            foreach (var s in secs) R.Loads.Rows.Add(poles[s.From].PoleName + "-" + poles[s.To].PoleName, ValueHelper.FormatNumber(s.ReducedLength, 1), ValueHelper.FormatNumber(s.Loading.WeightLoad1, 2), ValueHelper.FormatNumber(s.Loading.WeightLoad2, 2), ValueHelper.FormatNumber(s.Loading.WeightLoad4, 2), ValueHelper.FormatNumber(s.Loading.WeightLoad5, 2), ValueHelper.FormatNumber(s.Loading.WeightLoad7, 2), ValueHelper.FormatNumber(s.Loading.Bice, 1));
+            foreach (var s in secs) R.Loads.Rows.Add(poles[s.From].PoleName + "-" + poles[s.To].PoleName, ValueHelper.FormatNumber(s.ReducedLength, 1), ValueHelper.FormatNumber(s.Loading.G1, 2), ValueHelper.FormatNumber(s.Loading.G2, 2), ValueHelper.FormatNumber(s.Loading.G4, 2), ValueHelper.FormatNumber(s.Loading.G5, 2), ValueHelper.FormatNumber(s.Loading.G7, 2), ValueHelper.FormatNumber(s.Loading.Bice, 1));
 
             // --- напряжения в проводе ---
             R.Sections = new DataTable("sections");
@@ -400,13 +400,13 @@ namespace SipCalc
                 // fI and fM are stresses, not sags. One is for ice without wind at the ice
                 // temperature, the other for bare wire at the highest temperature; both start from
                 // the section's governing stress. The sag in each span is then g·l²/(8σ).
-                var fI = State(s.SMaxLoad, s.Loading.WeightLoad7 / w.Smech, p.TIce, s.Loading.WeightLoad3 / w.Smech, p.TIce, w, s.ReducedLength);
-                var fM = State(s.SMaxLoad, s.Loading.WeightLoad7 / w.Smech, p.TIce, s.Loading.WeightLoad1 / w.Smech, p.TMax, w, s.ReducedLength);
+                var fI = State(s.SMaxLoad, s.Loading.G7 / w.Smech, p.TIce, s.Loading.G3 / w.Smech, p.TIce, w, s.ReducedLength);
+                var fM = State(s.SMaxLoad, s.Loading.G7 / w.Smech, p.TIce, s.Loading.G1 / w.Smech, p.TMax, w, s.ReducedLength);
                 for (int i = s.From; i < s.To; i++)
                 {
                     var le = poles[i].Span;
-                    var fIce = s.Loading.WeightLoad3 / w.Smech * le * le / (8.0 * fI);
-                    var fMax = s.Loading.WeightLoad1 / w.Smech * le * le / (8.0 * fM);
+                    var fIce = s.Loading.G3 / w.Smech * le * le / (8.0 * fI);
+                    var fMax = s.Loading.G1 / w.Smech * le * le / (8.0 * fM);
                     var f = Math.Max(fIce, fMax);
                     // Clearance uses the lower of the two suspension heights and the larger of the
                     // two sags.
@@ -447,8 +447,8 @@ namespace SipCalc
             foreach (var s in secs)
                 for (int t = -40; t <= 40; t += 10)
                 {
-                    var sg = State(s.SMaxLoad, s.Loading.WeightLoad7 / w.Smech, p.TIce, s.Loading.WeightLoad1 / w.Smech, t, w, s.ReducedLength);
-                    var f = s.Loading.WeightLoad1 / w.Smech * s.ReducedLength * s.ReducedLength / (8.0 * sg);
+                    var sg = State(s.SMaxLoad, s.Loading.G7 / w.Smech, p.TIce, s.Loading.G1 / w.Smech, t, w, s.ReducedLength);
+                    var f = s.Loading.G1 / w.Smech * s.ReducedLength * s.ReducedLength / (8.0 * sg);
                     R.Mount.Rows.Add(poles[s.From].PoleName + " - " + poles[s.To].PoleName, t.ToString(), ValueHelper.FormatNumber(sg, 1), ValueHelper.FormatNumber(sg * w.Smech / 1000.0, 2), ValueHelper.FormatNumber(f, 2), ValueHelper.FormatNumber(s.ReducedLength, 1));
                 }
 
@@ -467,7 +467,7 @@ namespace SipCalc
         static void Derive(SectionData s, WireInfo w, Project p, double sMaxLoad)
         {
             var l = s.ReducedLength;
-            var g7 = s.Loading.WeightLoad7 / w.Smech; var g1 = s.Loading.WeightLoad1 / w.Smech; var g6 = s.Loading.WeightLoad6 / w.Smech;
+            var g7 = s.Loading.G7 / w.Smech; var g1 = s.Loading.G1 / w.Smech; var g6 = s.Loading.G6 / w.Smech;
             s.SMaxLoad = sMaxLoad;
             s.SMin = State(sMaxLoad, g7, p.TIce, g1, p.TMin, w, l);
             s.SAvg = State(sMaxLoad, g7, p.TIce, g1, p.TAvg, w, l);
@@ -478,7 +478,7 @@ namespace SipCalc
         static void SolveSection(SectionData s, WireInfo w, Project p, List<PoleData> poles)
         {
             var l = s.ReducedLength;
-            var g7 = s.Loading.WeightLoad7 / w.Smech; var g1 = s.Loading.WeightLoad1 / w.Smech;
+            var g7 = s.Loading.G7 / w.Smech; var g1 = s.Loading.G1 / w.Smech;
             var g = new[] { g7, g1, g1 };
             var t = new[] { p.TIce, p.TMin, p.TAvg };
             var lim = new[] { w.SigMax, w.SigMax, w.AverageStress };
@@ -508,12 +508,12 @@ namespace SipCalc
             // stress from the limits fails SagOk, that stress is kept and the regime name is
             // marked as failing clearance.
             if (p.TensionMode != "clearance") return;
-            double monted = best[0];
-            if (!SagOk(s, w, p, poles, monted)) { s.Gov += " (габарит не обеспечен)"; return; }
+            double sByLimits = best[0];
+            if (!SagOk(s, w, p, poles, sByLimits)) { s.Gov += " (габарит не обеспечен)"; return; }
             // Bisection between 1 and the stress from the limits; hi always passes SagOk, so the
             // final hi is a stress that keeps clearance. It assumes SagOk switches from false to
             // true only once in this range.
-            double lo = 1.0, hi = monted;
+            double lo = 1.0, hi = sByLimits;
             for (int i = 0; i < 60; i++)
             {
                 var m = (lo + hi) / 2.0;
@@ -531,13 +531,13 @@ namespace SipCalc
         static bool SagOk(SectionData s, WireInfo w, Project p, List<PoleData> poles, double sMaxLoad)
         {
             var l = s.ReducedLength;
-            var fI = State(sMaxLoad, s.Loading.WeightLoad7 / w.Smech, p.TIce, s.Loading.WeightLoad3 / w.Smech, p.TIce, w, l);
-            var fM = State(sMaxLoad, s.Loading.WeightLoad7 / w.Smech, p.TIce, s.Loading.WeightLoad1 / w.Smech, p.TMax, w, l);
+            var fI = State(sMaxLoad, s.Loading.G7 / w.Smech, p.TIce, s.Loading.G3 / w.Smech, p.TIce, w, l);
+            var fM = State(sMaxLoad, s.Loading.G7 / w.Smech, p.TIce, s.Loading.G1 / w.Smech, p.TMax, w, l);
             for (int i = s.From; i < s.To; i++)
             {
                 var le = poles[i].Span;
-                var f = Math.Max(s.Loading.WeightLoad3 / w.Smech * le * le / (8.0 * fI),
-                                 s.Loading.WeightLoad1 / w.Smech * le * le / (8.0 * fM));
+                var f = Math.Max(s.Loading.G3 / w.Smech * le * le / (8.0 * fI),
+                                 s.Loading.G1 / w.Smech * le * le / (8.0 * fM));
                 var h = Math.Min(poles[i].Height, poles[i + 1].Height);
                 if (h - f < p.HminEff + p.ClearMargin) return false;
             }
@@ -573,10 +573,10 @@ namespace SipCalc
                 var s2 = k < poles.Count - 1 ? SecOfSpan(secs, k) : null;
                 double T1 = s1 != null ? s1.SMaxLoad * w.Smech : 0;
                 double T2 = s2 != null ? s2.SMaxLoad * w.Smech : 0;
-                double g1 = s1 != null ? s1.Loading.WeightLoad5 : 0;
-                double g2 = s2 != null ? s2.Loading.WeightLoad5 : 0;
+                double gw1 = s1 != null ? s1.Loading.G5 : 0;
+                double gw2 = s2 != null ? s2.Loading.G5 : 0;
                 // Wind load on the pole is half of each neighbouring span's wind on iced wire.
-                var Tw = (g1 * l1 + g2 * l2) / 2.0;
+                var Tw = (gw1 * l1 + gw2 * l2) / 2.0;
                 double a = pl.Angle * Math.PI / 180;
                 // The two tensions are added as vectors with the angle of turn. At 0° with T1 = T2
                 // they cancel. At a 90° turn the result is sqrt(T1² + T2²).

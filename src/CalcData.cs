@@ -19,7 +19,7 @@ namespace SipCalc {
         public DataRow Row;
     }
 
-    public class LoadSet { public double WeightLoad1, WeightLoad2, WeightLoad3, WeightLoad4, WeightLoad5, WeightLoad6, WeightLoad7, Bice, BaseWindLoad, Wice; }
+    public class LoadSet { public double G1, G2, G3, G4, G5, G6, G7, Bice, W0, Wice; }
 
     public class SectionData {
         public int From, To; public double ReducedLength, Len;
