@@ -40,7 +40,7 @@ namespace SipCalc {
             var logo = Theme.LogoBytes();
             sb.Append("<div class=\"hdr\">");
             if (logo != null) sb.Append("<img alt=\"Вендор\" src=\"data:image/png;base64," + Convert.ToBase64String(logo) + "\">");
-            sb.Append("<div><div class=\"t\">" + ValueHelper.Html("СИП-Расчёт") + " 2.3</div><div class=\"s\">Разработано " +
+            sb.Append("<div><div class=\"t\">" + ValueHelper.Html(MainForm.AppName) + " " + MainForm.AppVersion + "</div><div class=\"s\">Разработано " +
                       ValueHelper.Html(Theme.Company) + " • " + Theme.Site + "</div></div></div>");
             sb.Append("<div class=\"wrap\">");
             sb.Append("<h1>Расчёт ВЛ с СИП: " + ValueHelper.Html(p.Name) + "</h1>");
@@ -92,7 +92,7 @@ namespace SipCalc {
             sb.Append("<p style=\"color:#555;margin-top:24px\">Расчёт выполнен по ПУЭ 7-го изд. (гл. 2.4, 2.5) с нормативной гололёдной нагрузкой, как в монтажных таблицах типовых проектов; ");
             sb.Append("местность принята ровной, высота подвеса - по типу опоры. Состав узлов и расчётные пролёты взяты из справочников программы по выбранному альбому, ");
             sb.Append("перед выпуском документации сверьте их с альбомом и каталогом поставщика.</p>");
-            sb.Append("<div class=\"foot\">Отчёт сформирован программой " + ValueHelper.Html("СИП-Расчёт") + " 2.3. Разработчик - " +
+            sb.Append("<div class=\"foot\">Отчёт сформирован программой " + ValueHelper.Html(MainForm.AppName) + " " + MainForm.AppVersion + ". Разработчик - " +
                       ValueHelper.Html(Theme.Company) + ", " + Theme.SiteUrl + "</div>");
             sb.Append("</div></body></html>");
             // UTF-8 with a byte-order mark, matching the charset declared in the head.
