@@ -166,7 +166,7 @@ namespace SipCalc {
             string q = query;
             // Only the text before the first comma is searched; a comma at index 0 stays part of
             // the query.
-            int tab = q.IndexOf(','); if (tab > 0) q = q.Substring(0, tab);
+            int comma = q.IndexOf(','); if (comma > 0) q = q.Substring(0, comma);
             string nq = Norm(q);
             if (nq.Length == 0 || db.Analogs == null) return res;
             // The first pass collects rows with an exact normalized match in any maker column,

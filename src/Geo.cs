@@ -330,7 +330,7 @@ namespace SipCalc
             // otherwise comma.
             char d = rows[0].IndexOf('\t') >= 0 ? '\t' : (rows[0].IndexOf(';') >= 0 ? ';' : ',');
             List<string> head = ValueHelper.SplitCsv(rows[0], d);
-            int iLat = -1, iLon = -1, iNote = -1, iOwner = -1, iNum = -1, i;
+            int iLat = -1, iLon = -1, iNote = -1, iName = -1, iNum = -1, i;
             for (i = 0; i < head.Count; i++)
             {
                 string h = head[i].Trim().ToLowerInvariant();
@@ -339,7 +339,7 @@ namespace SipCalc
                 if (h.StartsWith("широт") || h == "lat" || h == "latitude") iLat = i;
                 else if (h.StartsWith("долгот") || h == "lon" || h == "lng" || h == "longitude") iLon = i;
                 else if (h.StartsWith("описан") || h == "description") iNote = i;
-                else if (h.StartsWith("подпис") || h == "name") iOwner = i;
+                else if (h.StartsWith("подпис") || h == "name") iName = i;
                 else if (h.StartsWith("номер")) iNum = i;
             }
             int from = 1;
@@ -360,7 +360,7 @@ namespace SipCalc
                 if (!double.TryParse(v[iLon].Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out lo)) continue;
                 GeoPt g = new GeoPt();
                 g.Lat = la; g.Lon = lo;
-                if (iOwner >= 0 && iOwner < v.Count) g.Name = v[iOwner].Trim();
+                if (iName >= 0 && iName < v.Count) g.Name = v[iName].Trim();
                 if (iNote >= 0 && iNote < v.Count) g.Desc = v[iNote].Trim();
                 if (iNum >= 0 && iNum < v.Count) g.Num = ValueHelper.ToInt(v[iNum], -1);
                 // When the number column is absent or yields a negative value, the number falls

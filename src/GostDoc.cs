@@ -180,8 +180,7 @@ namespace SipCalc
         {
             string shifr = Or(p.GCode, "Шифр");
             string objName = Or(p.GObject, p.Name);
-            string grod = p.GYear;
-            string city = Or(grod, DateTime.Now.Year.ToString());
+            string year = Or(p.GYear, DateTime.Now.Year.ToString());
             string stage = Or(p.GStage, "Р");
             string kind = p.Voltage == "0.4" ? "ВЛИ 0,4 кВ" : "ВЛЗ " + p.Voltage + " кВ";
             string tomPr = shifr + ".РР";
@@ -210,7 +209,7 @@ namespace SipCalc
             sb.Append("<tr><td>Главный инженер</td><td class=\"ln\"></td><td>" + H(p.GChief) + "</td></tr>");
             sb.Append("<tr><td>Главный инженер проекта</td><td class=\"ln\"></td><td>" + H(p.ProjectLead) + "</td></tr>");
             sb.Append("</table>");
-            sb.Append("<div class=\"city\">" + H((p.GCity.Trim().Length > 0 ? p.GCity.Trim() + " " : "") + city) + "</div>");
+            sb.Append("<div class=\"city\">" + H((p.GCity.Trim().Length > 0 ? p.GCity.Trim() + " " : "") + year) + "</div>");
             sb.Append("</div></div>");
 
             sb.Append("</div>");                             // #out
@@ -252,8 +251,7 @@ namespace SipCalc
                 "Длина линии / количество опор", ValueHelper.FormatNumber(r.TotalLen, 0) + " м / " + r.PoleCount + " шт.",
             });
             Hd(sb, "");
-            DataTable route = RouteTable(p.PoleTable);
-            DTable(sb, ref tn, "Опоры и пролёты", route, true);
+            DTable(sb, ref tn, "Опоры и пролёты", RouteTable(p.PoleTable), true);
             Hd(sb, "");
             if (r.Loads != null) DTable(sb, ref tn, "Удельные нагрузки на провод", r.Loads, false);
             if (r.Sections != null) DTable(sb, ref tn, "Напряжения в проводе по анкерным участкам", r.Sections, false);
