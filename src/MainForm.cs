@@ -669,9 +669,8 @@ namespace SipCalc
             }
             // Usage in the albums is shown only for the first matched row, and only when a
             // preferred-maker mark was found.
-            string usage = Analogs.Usage(db, first);
             Put("Применение в типовых проектах программы:\n", Theme.Dark, true, 10f);
-            Put(usage, Theme.DarkSoft, false, 9.5f);
+            Put(Analogs.Usage(db, first), Theme.DarkSoft, false, 9.5f);
         }
 
         /// <summary>
@@ -1091,10 +1090,9 @@ namespace SipCalc
         /// </summary>
         void AddPole(int at)
         {
-            string t = Code("П");
             DataRow r = prj.PoleTable.NewRow();
             r["N"] = (prj.PoleTable.Rows.Count + 1).ToString();
-            r["Type"] = t; r["Span"] = gSpan.Text; r["Angle"] = "0"; r["Inputs"] = "0"; r["Load"] = "0";
+            r["Type"] = Code("П"); r["Span"] = gSpan.Text; r["Angle"] = "0"; r["Inputs"] = "0"; r["Load"] = "0";
             // An index out of range, including -1 or the new-row placeholder, appends at the end.
             if (at < 0 || at >= prj.PoleTable.Rows.Count) prj.PoleTable.Rows.Add(r);
             else prj.PoleTable.Rows.InsertAt(r, at);
