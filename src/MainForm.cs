@@ -1293,8 +1293,8 @@ namespace SipCalc
                 else if (turn > lim1) t = cPU;
                 else if (sinceAnchor >= every) t = cA;
                 else t = cP;
-                DataRow rAnc = db.FindPole(album, t);
-                string purp = rAnc == null ? "" : ValueHelper.ToText(rAnc["Назначение"]);
+                DataRow poleRow = db.FindPole(album, t);
+                string purp = poleRow == null ? "" : ValueHelper.ToText(poleRow["Назначение"]);
                 // The counter restarts at 1 after any pole whose catalog purpose counts as an
                 // anchor and otherwise grows by one. With an interval of 10 and an anchor-type end
                 // pole, index 9 raises the counter to 10 and index 10 becomes an anchor.
