@@ -113,12 +113,12 @@ namespace SipCalc {
         /// Ищет замену изделия supplier → target. mark — строка варианта, как написана у заказчика.
         /// </summary>
         static DataRow Best(Catalog db, string mark, string supplier, string target) {
+            // As in Find, a missing table gives no row.
+            if (db.Analogs == null) return null;
             // The first row holding the marking in the supplier column is kept as a fallback for
             // when no row also lists the same marking under the target maker.
             DataRow fallback = null;
             string nm = Norm(mark);
-            // As in Find, a missing table gives no row.
-            if (db.Analogs == null) return null;
             foreach (DataRow r in db.Analogs.Rows) {
                 if (!CellHas(ValueHelper.ToText(r[supplier]), mark)) continue;
                 if (fallback == null) fallback = r;
